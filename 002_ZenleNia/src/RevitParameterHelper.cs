@@ -1,0 +1,88 @@
+using Autodesk.Revit.DB;
+using System;
+using System.Collections.Generic;
+
+namespace ZenleNia
+{
+  class RevitParameterHelper
+  {
+    /// <summary>
+    /// The cache is static and keyed only by workset id, so it is shared across documents.
+    /// </summary>
+    private static Dictionary<int, string> worksetInfo = new Dictionary<int, string>();
+
+    public static string GetParameterValueString(Parameter para, Element elem)
+    {
+      switch (para.StorageType)
+      {
+        case StorageType.String:
+          return para.AsString();
+        case StorageType.Integer:
+          int val = para.AsInteger();
+          if (para.Definition.Name == "Workset")
+          {
+            int workset = val;
+            // On a cache miss, every workset in the document is loaded at once, so later lookups
+            // skip the collector.
+            if (!worksetInfo.ContainsKey(workset))
+            {
+              Autodesk.Revit.DB.FilteredWorksetCollector fwc = new Autodesk.Revit.DB.FilteredWorksetCollector(elem.Document);
+              foreach (Workset ws in fwc)
+              {
+                int id = ws.Id.IntegerValue;
+                if (!worksetInfo.ContainsKey(id))
+                  worksetInfo.Add(id, ws.Name);
+              }
+              if (!worksetInfo.ContainsKey(workset))
+                return "UNKNOWN Workset";
+            }
+            return worksetInfo[workset];
+          }
+          else
+            return para.AsValueString();
+        case StorageType.Double:
+          return para.AsValueString();
+        case StorageType.ElementId:
+          ElementId ei = para.AsElementId();
+          int id2 = 0;
+          id2 = ei.IntegerValue;
+          // Ids of zero or below, including InvalidElementId, are reported as "NotApplicable"
+          // instead of being resolved.
+          if (!(id2 > 0)) return "NotApplicable";
+          Element elem2 = null;
+          elem2 = elem.Document.GetElement(ei);
+          return elem2.Name;
+        case StorageType.None:
+          return "Unknown Parameter StorageType";
+        default:
+          return "Unknown Parameter StorageType";
+      }
+    }
+
+    /// <summary>
+    /// Must stay in line with GetParameterValueString. Workset integers are reported as String
+    /// because that method returns their names.
+    /// </summary>
+    public static StorageType GetParameterStorageType(Parameter para)
+    {
+      switch (para.StorageType)
+      {
+        case StorageType.String:
+          return StorageType.String;
+        case StorageType.Integer:
+          if (para.Definition.Name == "Workset")
+            return StorageType.String;
+          else
+            return StorageType.Integer;
+        case StorageType.Double:
+          return StorageType.Double;
+        case StorageType.ElementId:
+          return StorageType.ElementId;
+        case StorageType.None:
+          return StorageType.None;
+        default:
+          return StorageType.None;
+      }
+    }
+  }
+}
