@@ -20,9 +20,10 @@ namespace ZenleNia
     public static PhysicalType GetPhysicalType(Element element)
     {
       PhysicalType p = PhysicalType.UNKNOWN;
-      // TryGetValue writes default(PhysicalType) on a miss and overwrites the UNKNOWN set above.
-      // The result is UNKNOWN only if UNKNOWN is the enum's zero value.
-      _catTypeMap.TryGetValue(element.Category.Name, out p);
+      // TryGetValue writes default(PhysicalType) on a miss, which is no member, so UNKNOWN is set
+      // again then.
+      if (!_catTypeMap.TryGetValue(element.Category.Name, out p))
+        p = PhysicalType.UNKNOWN;
       return p;
     }
 

@@ -1,7 +1,6 @@
 using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using VEOModelExporter_Cs;
 
 namespace ZenleNia
 {

@@ -49,7 +49,7 @@ namespace ZenleNia
                     foreach (KeyValuePair<Document, ExportFileInfo> kvp in exportFiles)
                     {
                         var ef = kvp.Value;
-                        var id = exporter.AddExportFile(ef.SourceFile, ef.SourceFingerprint, ef.SourceUnits, ef.ParamNames);
+                        exporter.AddExportFile(ef.SourceFile, ef.SourceFingerprint, ef.SourceUnits, ef.ParamNames);
                         ExportFileID2DocDic.Add(kvp.Value.SourceFile, kvp.Key);
                     }
 

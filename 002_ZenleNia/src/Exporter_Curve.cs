@@ -188,8 +188,32 @@ namespace ZenleNia
                 // argument.
                 ExportRevitToM6.ExportNodeColor(elem, nodeId, curve.GraphicsStyleId, null);
             }
+            else
+            {
+                // Rebar: a node whose children are cylinders of the bar's radius along the
+                // segments of its centerline, which Go then groups. Only this bar position is
+                // placed; the code gives no rule for the others.
+                nodeId = exporter.MakeGuidFromText(elem.UniqueId + nodeName + "rebar");
+                exporter.CreateObject(nodeId, nodeName);
+                for (int i = 0; i < curvePoints.Count - 1; i++)
+                {
+                    Guid barId = exporter.MakeGuidFromText(elem.UniqueId + nodeName + "rebar" + i);
+                    Guid barMeshId = exporter.MakeGuidFromText(elem.UniqueId + nodeName + "rebar meshdata" + i);
+                    exporter.CreateObject(barId, nodeName + "-" + i);
+                    exporter.SetObjectTransform(barId, segmentTransform(curvePoints[i], curvePoints[i + 1], out double length));
+                    // Children are moved to the group that Go makes, so each carries mat itself.
+                    exporter.PostConcatObjectTransform(barId, mat);
+                    exporter.CreateCylinder(barMeshId, (float)length, (float)lineThickness, 12);
+                    exporter.SetObjectWithMesh(barId, barMeshId);
+                    exporter.AddObjectToParent(barId, nodeId);
+                    if (allBarMaterialIds != null)
+                        ExportRevitToM6.ExportNodeColor(elem, allBarMaterialIds, barId);
+                    exporter.ExportMesh(barMeshId);
+                }
+                return nodeId;
+            }
 
-            // Grids and rebar never set nodeId here, so no node or mesh is created for them.
+            // Grids never set nodeId here, so no node or mesh is created for them.
             if (Guid.Empty != nodeId)
             {
                 exporter.CreateObject(nodeId, nodeName);
@@ -200,6 +224,35 @@ namespace ZenleNia
             }
 
             return nodeId;
+        }
+
+        /// <summary>
+        /// Places a cylinder made along Z from the origin onto the segment from a to b.
+        /// </summary>
+        private static Matrix segmentTransform(Vector3 a, Vector3 b, out double length)
+        {
+            double dx = b.X - a.X, dy = b.Y - a.Y, dz = b.Z - a.Z;
+            length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            double zx = dx / length, zy = dy / length, zz = dz / length;
+            // X is the cross product of Z and a world axis that is not along the segment.
+            double xx = 0, xy = -zz, xz = zy;
+            if (Math.Abs(zz) < 0.9)
+            {
+                xx = -zy;
+                xy = zx;
+                xz = 0;
+            }
+            double xl = Math.Sqrt(xx * xx + xy * xy + xz * xz);
+            xx /= xl;
+            xy /= xl;
+            xz /= xl;
+            return new Matrix(new double[]
+            {
+                xx, xy, xz, 0,
+                zy * xz - zz * xy, zz * xx - zx * xz, zx * xy - zy * xx, 0,
+                zx, zy, zz, 0,
+                a.X, a.Y, a.Z, 1
+            });
         }
     }
 }

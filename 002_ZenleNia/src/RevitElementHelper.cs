@@ -17,7 +17,7 @@ namespace ZenleNia
       LevelInfo levelInfo = new LevelInfo();
 
       // If the element has a level id, use that level's info
-      if (null != elem.LevelId)
+      if (ElementId.InvalidElementId != elem.LevelId)
       {
         var levelId = elem.LevelId;
         levelInfo = getLevelInfoFromLevelId(elem, levelId);
@@ -80,11 +80,11 @@ namespace ZenleNia
       {
         levelInfo.Name = level.Name;
         levelInfo.Elevation = (level as Level).Elevation;
-        // The export id comes from elem.LevelId, not from levelId. For elements resolved through a
-        // parameter it may be missing.
-        if (elem.LevelId != ElementId.InvalidElementId)
+        // The export id comes from the level resolved, whether through elem.LevelId or through
+        // a level parameter.
+        if (levelId != ElementId.InvalidElementId)
         {
-          Guid id = ExportUtils.GetExportId(elem.Document, elem.LevelId);
+          Guid id = ExportUtils.GetExportId(elem.Document, levelId);
           levelInfo.RevitUniqueId = id.ToString();
         }
         return levelInfo;
