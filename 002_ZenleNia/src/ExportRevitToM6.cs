@@ -102,13 +102,13 @@ namespace ZenleNia
 
         /// <summary>
         /// Exports each document in a transaction of its own: its levels as group nodes under the
-        /// model, each element's node under its level. Stops, and aborts the transaction, when the
-        /// user stops.
+        /// model in order of elevation, each element's node under its level. Stops, and aborts the
+        /// transaction, when the user stops.
         /// </summary>
         internal static void StartExporting(Dictionary<Document, string> docs)
         {
             Dictionary<string, Dictionary<string, List<Element>>> visibleElements = null;
-            Dictionary<string, Dictionary<string, LevelInfo>> levelInfoMapMap = null;
+            Dictionary<string, Dictionary<string, LevelInfo>> visibleLevels = null;
             Options opt = uiApplication.Application.Create.NewGeometryOptions();
             opt.DetailLevel = ViewDetailLevel.Fine;
 
@@ -121,23 +121,35 @@ namespace ZenleNia
                 CategoryHelper.Init(doc);
                 exportlines = exporter.GetExportLinesSetting(sourceFile);
 
-                List<Element> elements;
+                // Level name to its elements, and to its LevelInfo.
+                var levelKeeper = new Dictionary<string, List<Element>>();
+                var levelInfoMap = new Dictionary<string, LevelInfo>();
                 if (exporter.GetExportVisibilitySetting(sourceFile) == 1)
                 {
                     if (visibleElements == null)
-                        visibleElements = RevitVisibilityHelper.GetLevelKeeperMap(mainDoc, ref levelInfoMapMap);
-                    Dictionary<string, List<Element>> levelKeeper;
-                    visibleElements.TryGetValue(Path.GetFileName(doc.PathName), out levelKeeper);
-                    elements = levelKeeper == null ? new List<Element>() : levelKeeper.Values.SelectMany(e => e).ToList();
+                        visibleElements = RevitVisibilityHelper.GetLevelKeeperMap(mainDoc, ref visibleLevels);
+                    string fileName = Path.GetFileName(doc.PathName);
+                    if (visibleElements.ContainsKey(fileName))
+                    {
+                        levelKeeper = visibleElements[fileName];
+                        levelInfoMap = visibleLevels[fileName];
+                    }
                 }
                 else
                 {
-                    elements = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToList();
-                }
-                if (isExportSelected)
-                {
-                    var selected = uiApplication.ActiveUIDocument.Selection.GetElementIds();
-                    elements = elements.Where(e => doc == mainDoc && selected.Contains(e.Id)).ToList();
+                    foreach (Element elem in new FilteredElementCollector(doc).WhereElementIsNotElementType())
+                    {
+                        IEnumerable<GeometryObject> unused;
+                        if (elem.Category == null || !RevitElementHelper.GetElemGeometryObjects(elem, opt, out unused))
+                            continue;
+                        LevelInfo levelInfo = RevitElementHelper.GetLevelInfo(elem);
+                        if (!levelKeeper.ContainsKey(levelInfo.Name))
+                        {
+                            levelKeeper.Add(levelInfo.Name, new List<Element>());
+                            levelInfoMap.Add(levelInfo.Name, levelInfo);
+                        }
+                        levelKeeper[levelInfo.Name].Add(elem);
+                    }
                 }
 
                 if (!exporter.OpenTransaction(sourceFile))
@@ -145,59 +157,51 @@ namespace ZenleNia
                 exporter.SetSourceSiteTransform(ConvertTransform(siteTransform(doc), out _));
                 exporter.UpdateProgressLabel(sourceFile, "Exporting " + Path.GetFileName(sourceFile));
 
-                var levels = new Dictionary<string, LevelInfo>();
-                foreach (Level level in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation))
-                {
-                    addLevelNode(levels, sourceFile, new LevelInfo
-                    {
-                        Name = level.Name,
-                        Elevation = level.Elevation,
-                        RevitUniqueId = ExportUtils.GetExportId(doc, level.Id).ToString()
-                    });
-                }
-
+                var selected = uiApplication.ActiveUIDocument.Selection.GetElementIds();
+                int count = 0, endCount = levelKeeper.Values.Sum(l => l.Count);
                 var panels = new Dictionary<Guid, int>();
-                for (int i = 0; i < elements.Count; i++)
+                foreach (LevelInfo levelInfo in levelInfoMap.Values.OrderBy(l => l.Elevation))
                 {
-                    if (exporter.IsStopped())
+                    foreach (Element elem in levelKeeper[levelInfo.Name])
                     {
-                        exporter.AbortTransaction();
-                        return;
+                        if (exporter.IsStopped())
+                        {
+                            exporter.AbortTransaction();
+                            return;
+                        }
+                        exporter.UpdateProgress(sourceFile, ++count, endCount);
+
+                        IEnumerable<GeometryObject> geometryObjects;
+                        if ((isExportSelected && !(doc == mainDoc && selected.Contains(elem.Id)))
+                            || CategoryHelper.IgnoredCategories.Contains(elem.Category.Name)
+                            || !RevitElementHelper.GetElemGeometryObjects(elem, opt, out geometryObjects))
+                            continue;
+                        if (geometryObjects.All(g => g is Curve) && !CategoryHelper.IsGrid(elem.Category)
+                            && !CategoryHelper.IsSupportedCategoryForLines(elem.Category))
+                            continue;
+
+                        Guid nodeId = exportElement(elem, geometryObjects, Transform.Identity);
+                        if (Guid.Empty == nodeId)
+                            continue;
+                        if (Guid.Empty == levelInfo.RaldevanNodeId)
+                            addLevelNode(levelInfo, sourceFile);
+                        exporter.AddObjectToParent(nodeId, levelInfo.RaldevanNodeId);
+                        exporter.SetObjectSourceIntegerAndUniqueIds(nodeId, elem.Id.IntegerValue, elem.UniqueId);
+
+                        string nameOverride = parameterString(elem, RALDEVANParameterHelper.PARAMETER_NAME_NAME_OVERRIDE);
+                        if (!string.IsNullOrEmpty(nameOverride))
+                            exporter.RenameObject(nodeId, nameOverride);
+                        addTags(elem, nodeId);
+                        if (exporter.IsPropertyCategorySelected(elem.Category.Name))
+                        {
+                            foreach (Parameter p in elem.Parameters)
+                                exporter.AddObjectProperty(nodeId, elem.Category.Name, p.Definition.Name, RevitParameterHelper.GetParameterValueString(p, elem));
+                        }
+
+                        var panel = elem as FamilyInstance;
+                        if (panel != null && panel.Host != null && CategoryHelper.IsCurtainWallPanel(elem.Category))
+                            panels.Add(nodeId, panel.Host.Id.IntegerValue);
                     }
-                    exporter.UpdateProgress(sourceFile, i + 1, elements.Count);
-
-                    Element elem = elements[i];
-                    IEnumerable<GeometryObject> geometryObjects;
-                    if (elem.Category == null || CategoryHelper.IgnoredCategories.Contains(elem.Category.Name)
-                        || !RevitElementHelper.GetElemGeometryObjects(elem, opt, out geometryObjects))
-                        continue;
-                    if (geometryObjects.All(g => g is Curve) && !CategoryHelper.IsGrid(elem.Category)
-                        && !CategoryHelper.IsSupportedCategoryForLines(elem.Category))
-                        continue;
-
-                    Guid nodeId = exportElement(elem, geometryObjects, Transform.Identity);
-                    if (Guid.Empty == nodeId)
-                        continue;
-
-                    LevelInfo levelInfo = RevitElementHelper.GetLevelInfo(elem);
-                    if (!levels.ContainsKey(levelInfo.Name))
-                        addLevelNode(levels, sourceFile, levelInfo);
-                    exporter.AddObjectToParent(nodeId, levels[levelInfo.Name].RaldevanNodeId);
-                    exporter.SetObjectSourceIntegerAndUniqueIds(nodeId, elem.Id.IntegerValue, elem.UniqueId);
-
-                    string nameOverride = parameterString(elem, RALDEVANParameterHelper.PARAMETER_NAME_NAME_OVERRIDE);
-                    if (!string.IsNullOrEmpty(nameOverride))
-                        exporter.RenameObject(nodeId, nameOverride);
-                    addTags(elem, nodeId);
-                    if (exporter.IsPropertyCategorySelected(elem.Category.Name))
-                    {
-                        foreach (Parameter p in elem.Parameters)
-                            exporter.AddObjectProperty(nodeId, elem.Category.Name, p.Definition.Name, RevitParameterHelper.GetParameterValueString(p, elem));
-                    }
-
-                    var panel = elem as FamilyInstance;
-                    if (panel != null && panel.Host != null && CategoryHelper.IsCurtainWallPanel(elem.Category))
-                        panels.Add(nodeId, panel.Host.Id.IntegerValue);
                 }
 
                 // Panels move under their wall's group once every wall has been exported.
@@ -212,7 +216,11 @@ namespace ZenleNia
             }
         }
 
-        private static void addLevelNode(Dictionary<string, LevelInfo> levels, string sourceFile, LevelInfo levelInfo)
+        /// <summary>
+        /// A level's node is made when the first of its elements is exported; its id and source
+        /// come from the LevelInfo, and a real level is also sent as a grid level.
+        /// </summary>
+        private static void addLevelNode(LevelInfo levelInfo, string sourceFile)
         {
             levelInfo.RaldevanNodeId = exporter.MakeGuidFromText(sourceFile + "|Level|" + (levelInfo.RevitUniqueId ?? levelInfo.Name));
             exporter.CreateObject(levelInfo.RaldevanNodeId, levelInfo.Name);
@@ -222,7 +230,6 @@ namespace ZenleNia
                 exporter.SetObjectSourceIntegerAndUniqueIds(levelInfo.RaldevanNodeId, 0, levelInfo.RevitUniqueId);
                 exporter.AddGridLevel(levelInfo.Name, levelInfo.Elevation);
             }
-            levels.Add(levelInfo.Name, levelInfo);
         }
 
         private static void addTags(Element elem, Guid nodeId)

@@ -430,8 +430,12 @@ EXPORT const double* getObjectTransform(G id) {
     retMat = o ? o->m : I4;
     return retMat.data();
 }
+// The add-in colours a curve's node before it creates it, so a colour makes the object when missing.
 EXPORT void setObjectColor(G id, int32_t r, int32_t g, int32_t b, int32_t a) {
-    if (Obj* o = OBJ(id)) { o->hasColor = true; o->color[0] = r; o->color[1] = g; o->color[2] = b; o->color[3] = a; }
+    Model* m = cur(__func__);
+    if (!m) return;
+    Obj& o = m->objs.count(id) ? m->objs[id] : newObj(*m, id);
+    o.hasColor = true; o.color[0] = r; o.color[1] = g; o.color[2] = b; o.color[3] = a;
 }
 EXPORT void setColorName(int32_t r, int32_t g, int32_t b, int32_t a, const char16_t* name) {
     Model* m = cur(__func__);
