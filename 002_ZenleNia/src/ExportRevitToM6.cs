@@ -58,14 +58,12 @@ namespace ZenleNia
         }
 
         /// <summary>
-        /// The visibility walk over the active view reads categories through CategoryHelper, so it
-        /// is set up for the main document; the mesh counts start again.
+        /// The counts of the meshes written start again for this export.
         /// </summary>
         internal static void PrepareMainDocForExport()
         {
             planarMeshCount = 0;
             nonplanarMeshCount = 0;
-            CategoryHelper.Init(mainDoc);
         }
 
         /// <summary>

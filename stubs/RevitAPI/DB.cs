@@ -99,10 +99,8 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
-        Unknown,
         Basic,
-        Curtain,
-        Stacked
+        Curtain
     }
 
     public class WallType : ElementType
@@ -239,13 +237,12 @@ namespace Autodesk.Revit.DB
             Red = red;
             Green = green;
             Blue = blue;
-            IsValid = true;
         }
 
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid { get; set; }
+        public bool IsValid { get; } = true;
     }
 
     public class Category
@@ -500,7 +497,6 @@ namespace Autodesk.Revit.DB
         [Description("Floors")] OST_Floors,
         [Description("Doors")] OST_Doors,
         [Description("Windows")] OST_Windows,
-        [Description("Levels")] OST_Levels,
         [Description("Grids")] OST_Grids,
         [Description("Lines")] OST_Lines,
         [Description("Rooms")] OST_Rooms,
@@ -533,8 +529,6 @@ namespace Autodesk.Revit.DB
         [Description("Furniture")] OST_Furniture,
         [Description("Legend Components")] OST_LegendComponents,
         [Description("Detail Items")] OST_DetailComponents,
-        [Description("Generic Models")] OST_GenericModel,
-        [Description("RVT Links")] OST_RvtLinks,
         [Description("Scope Boxes")] OST_VolumeOfInterest = -2001352
     }
 }

@@ -112,9 +112,7 @@ namespace Autodesk.Revit.DB
 
     public enum ViewDetailLevel
     {
-        Undefined,
         Coarse,
-        Medium,
         Fine
     }
 

@@ -25,11 +25,9 @@ namespace Autodesk.Revit.DB
         public ExternalDefinitionCreationOptions(string name, ParameterType type)
         {
             Name = name;
-            Type = type;
         }
 
         public string Name { get; }
-        public ParameterType Type { get; }
     }
 
     public class Definitions

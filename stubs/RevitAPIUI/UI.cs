@@ -3,7 +3,6 @@
 // ribbon keeping what the add-in puts on it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
@@ -106,22 +105,15 @@ namespace Autodesk.Revit.UI
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
-            var data = (PushButtonData)itemData;
-            var button = new PushButton { Name = data.Name, ItemText = data.Text, AssemblyName = data.AssemblyName, ClassName = data.ClassName };
+            var button = new PushButton { Name = itemData.Name };
             items.Add(button);
             return button;
-        }
-
-        public IList<RibbonItem> GetItems()
-        {
-            return items.ToList();
         }
     }
 
     public class RibbonItemData
     {
         public string Name { get; set; }
-        public string Text { get; set; }
     }
 
     public class PushButtonData : RibbonItemData
@@ -129,26 +121,17 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
         {
             Name = name;
-            Text = text;
-            AssemblyName = assemblyName;
-            ClassName = className;
         }
-
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
     }
 
     public class RibbonItem
     {
         public string Name { get; internal set; }
-        public string ItemText { get; internal set; }
         public string ToolTip { get; set; }
     }
 
     public class PushButton : RibbonItem
     {
-        public string AssemblyName { get; internal set; }
-        public string ClassName { get; internal set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
     }
 }

@@ -123,7 +123,7 @@ L1 Level Elevation=0
 wt WallType Kind=Basic
 w1 Wall Category=OST_Walls LevelId=L1 TypeId=wt Box=0,0,0,5,1,3
 w2 Wall Category=OST_Walls LevelId=L1 TypeId=wt Box=0,5,0,5,6,3
-link RevitLinkInstance Category=OST_RvtLinks LinkPath=annex.rvt Origin=100,0,0 Rotation=90
+link RevitLinkInstance LinkPath=annex.rvt Origin=100,0,0 Rotation=90
 3D View3D Active=true HiddenElementIds=w2
 ");
                 Assert.Equal(Result.Succeeded, host.Run(new ExportCommand()));
