@@ -168,9 +168,10 @@ namespace Autodesk.Revit.DB.Structure
     }
 
     /// <summary>
-    /// Bars have no geometry of their own: they are read through their centerlines.
+    /// What a bar and a bar of an area or path reinforcement share here (they are unrelated types in
+    /// Revit). Bars have no geometry of their own: they are read through their centerlines.
     /// </summary>
-    public class Rebar : Element
+    public abstract class RebarBase : Element
     {
         public List<Curve> Centerlines { get; set; } = new List<Curve>();
         public Curve DistributionPath { get; set; }
@@ -181,7 +182,10 @@ namespace Autodesk.Revit.DB.Structure
         {
             return new RebarBendData { BarDiameter = BarDiameter };
         }
+    }
 
+    public class Rebar : RebarBase
+    {
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor()
         {
             return new RebarShapeDrivenAccessor(DistributionPath);
@@ -194,18 +198,8 @@ namespace Autodesk.Revit.DB.Structure
         }
     }
 
-    public class RebarInSystem : Element
+    public class RebarInSystem : RebarBase
     {
-        public List<Curve> Centerlines { get; set; } = new List<Curve>();
-        public Curve DistributionPath { get; set; }
-        public double BarDiameter { get; set; }
-        public int NumberOfBarPositions { get; set; } = 1;
-
-        public RebarBendData GetBendData()
-        {
-            return new RebarBendData { BarDiameter = BarDiameter };
-        }
-
         public Curve GetDistributionPath()
         {
             return DistributionPath;
