@@ -314,11 +314,12 @@ namespace ZenleNia
         /// <summary>
         /// Splits t into a matrix with no scale of its own and a per-axis scaling that the exporters
         /// multiply into the points: the matrix applied to a scaled point gives t applied to the
-        /// point. A mirrored transform gets a negative X scaling, which leaves the matrix a rotation.
+        /// point. The scaling holds only the lengths of the axes, so a mirror stays in the matrix and
+        /// goes with each instance's node, not with the points that instances of a symbol share.
         /// </summary>
         internal static Matrix ConvertTransform(Transform t, out Vector3 scaling)
         {
-            double sx = t.BasisX.GetLength() * (t.HasReflection ? -1 : 1);
+            double sx = t.BasisX.GetLength();
             double sy = t.BasisY.GetLength();
             double sz = t.BasisZ.GetLength();
             scaling = new Vector3(sx, sy, sz);

@@ -191,9 +191,9 @@ namespace ZenleNia
             else
             {
                 // Rebar: a node whose children are cylinders of the bar's radius along the
-                // segments of its centerline, which Go then groups. Only this bar position is
-                // placed; the code gives no rule for the others.
-                nodeId = exporter.MakeGuidFromText(elem.UniqueId + nodeName + "rebar");
+                // segments of its centerline, under the id that Go gives its group. Only this bar
+                // position is placed; the code gives no rule for the others.
+                nodeId = exporter.MakeGuidFromText(elem.UniqueId + nodeName);
                 exporter.CreateObject(nodeId, nodeName);
                 for (int i = 0; i < curvePoints.Count - 1; i++)
                 {
@@ -201,7 +201,7 @@ namespace ZenleNia
                     Guid barMeshId = exporter.MakeGuidFromText(elem.UniqueId + nodeName + "rebar meshdata" + i);
                     exporter.CreateObject(barId, nodeName + "-" + i);
                     exporter.SetObjectTransform(barId, segmentTransform(curvePoints[i], curvePoints[i + 1], out double length));
-                    // Children are moved to the group that Go makes, so each carries mat itself.
+                    // The group that Go makes carries no transform, so each child carries mat itself.
                     exporter.PostConcatObjectTransform(barId, mat);
                     exporter.CreateCylinder(barMeshId, (float)length, (float)lineThickness, 12);
                     exporter.SetObjectWithMesh(barId, barMeshId);

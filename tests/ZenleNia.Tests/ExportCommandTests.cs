@@ -76,6 +76,8 @@ r1 Rebar Name=Bar Category=OST_Rebar LevelId=L0 MaterialIds=steel BarDiameter=0.
    Model Lines|Curve-1 #6
 ".Replace("\r", ""), Outline(version));
 
+                // Every object but the model's own node has a parent.
+                Assert.Single(version, r => r[0] == "object" && r[2] == "");
                 // The element nodes carry their source ids; each bar segment is a closed cylinder
                 // of the bar's radius and length.
                 var doc = host.UIApplication.ActiveUIDocument.Document;
@@ -199,17 +201,16 @@ wt WallType Kind=Basic
 w1 Wall Category=OST_Walls TypeId=wt MaterialIds=brick Orientation=0.6,0.8,0 Box=1,2,0,9,3,4
 door FamilySymbol Category=OST_Doors MaterialIds=oak Box=0,0,0,3,0.2,7
 d1 FamilyInstance Category=OST_Doors Symbol=door Origin=10,4,0 Rotation=30 Mirrored=true
+d2 FamilyInstance Category=OST_Doors Symbol=door Origin=20,4,0
 ");
                 host.Run(new ExportCommand());
                 var version = run.Version("points.rvt");
                 var elements = new FilteredElementCollector(uiDoc.Document).ToList();
                 var wall = elements.OfType<Wall>().Single();
-                var door = elements.OfType<FamilyInstance>().Single();
                 Assert.Equal(RevitPoints(wall.get_Geometry(null), Transform.Identity), Points(version, "Brick"));
-                Assert.Equal(RevitPoints(door.Symbol.get_Geometry(null), door.GetTransform()), Points(version, "Oak"));
-                // The mirror is in the points, so the node's matrix stays a rotation.
-                var m = version.Single(r => r[0] == "object" && r[3] == "Oak")[7].Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                Assert.Equal(1, m[0] * (m[5] * m[10] - m[9] * m[6]) - m[4] * (m[1] * m[10] - m[9] * m[2]) + m[8] * (m[1] * m[6] - m[5] * m[2]), 6);
+                // The doors share one mesh, so the mirror of the first must not reach the second.
+                var doors = elements.OfType<FamilyInstance>().SelectMany(d => RevitPoints(d.Symbol.get_Geometry(null), d.GetTransform()));
+                Assert.Equal(doors.OrderBy(p => p), Points(version, "Oak"));
             }
         }
 
@@ -220,21 +221,23 @@ d1 FamilyInstance Category=OST_Doors Symbol=door Origin=10,4,0 Rotation=30 Mirro
         }
 
         /// <summary>
-        /// The mesh points of the node named so, with every transform from the node up to the
+        /// The mesh points of the nodes named so, with every transform from each node up to the
         /// model applied.
         /// </summary>
         static List<string> Points(List<string[]> version, string nodeName)
         {
             var objects = version.Where(r => r[0] == "object").ToList();
-            var node = objects.Single(o => o[3] == nodeName);
-            var points = version.Single(r => r[0] == "mesh" && r[1] == node[6])[2].Split(';')
-                .Select(p => p.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray());
-            for (var o = node; o != null; o = objects.FirstOrDefault(parent => parent[1] == o[2]))
+            return objects.Where(o => o[3] == nodeName).SelectMany(node =>
             {
-                var m = o[7].Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                points = points.Select(p => Enumerable.Range(0, 3).Select(i => m[i] * p[0] + m[4 + i] * p[1] + m[8 + i] * p[2] + m[12 + i]).ToArray()).ToList();
-            }
-            return points.Select(p => string.Join(" ", p.Select(round))).Distinct().OrderBy(p => p).ToList();
+                var points = version.Single(r => r[0] == "mesh" && r[1] == node[6])[2].Split(';')
+                    .Select(p => p.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray());
+                for (var o = node; o != null; o = objects.FirstOrDefault(parent => parent[1] == o[2]))
+                {
+                    var m = o[7].Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    points = points.Select(p => Enumerable.Range(0, 3).Select(i => m[i] * p[0] + m[4 + i] * p[1] + m[8 + i] * p[2] + m[12 + i]).ToArray()).ToList();
+                }
+                return points.Select(p => string.Join(" ", p.Select(round))).Distinct();
+            }).OrderBy(p => p).ToList();
         }
 
         static string round(double value)
