@@ -45,53 +45,58 @@ namespace ZenleNia
                 fst.Close();
             }
 
-            application.SharedParametersFilename = sharedParamFile;
-            DefinitionFile defFile = application.OpenSharedParameterFile();
-            Definition[] defs = GetOrCreateDefinitions(defFile, SHARED_PARAMETER_GROUP_NAME,
-                new string[]
-                    {
-                        PARAMETER_NAME_NAME_OVERRIDE,
-                        PARAMETER_NAME_USER_TAG_VALUE
-                    });
-
-            CategorySet categorySet = application.Create.NewCategorySet();
-            Categories cats = uiApp.ActiveUIDocument.Document.Settings.Categories;
-            foreach (Category cat in cats)
+            try
             {
-                // Categories that reject bound parameters would make the binding fail, so they are
-                // left out.
-                if (cat.AllowsBoundParameters)
-                    categorySet.Insert(cat);
-            }
+                application.SharedParametersFilename = sharedParamFile;
+                DefinitionFile defFile = application.OpenSharedParameterFile();
+                Definition[] defs = GetOrCreateDefinitions(defFile, SHARED_PARAMETER_GROUP_NAME,
+                    new string[]
+                        {
+                            PARAMETER_NAME_NAME_OVERRIDE,
+                            PARAMETER_NAME_USER_TAG_VALUE
+                        });
 
-            InstanceBinding instanceBinding = application.Create.NewInstanceBinding(categorySet);
-            BindingMap bindingMap = uiApp.ActiveUIDocument.Document.ParameterBindings;
-            List<Definition> failedDefs = new List<Definition>();
-            foreach (Definition def in defs)
-            {
-                // Insert returns false if the definition is already bound, among other cases.
-                // Failures are reported rather than thrown.
-                if (!bindingMap.Insert(def, instanceBinding, 
-                               BuiltInParameterGroup.PG_TEXT))
-                    failedDefs.Add(def);
-            }
+                CategorySet categorySet = application.Create.NewCategorySet();
+                Categories cats = uiApp.ActiveUIDocument.Document.Settings.Categories;
+                foreach (Category cat in cats)
+                {
+                    // Categories that reject bound parameters would make the binding fail, so they are
+                    // left out.
+                    if (cat.AllowsBoundParameters)
+                        categorySet.Insert(cat);
+                }
 
-            if (failedDefs.Count == 0)
-            {
-                MessageBox.Show("All ElraLia parameters are accessible in the Text group of Instance Properties.", "ElraLia Exporter", MessageBoxButtons.OK);
-            }
-            else
-            {
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
-                foreach (Definition def in failedDefs)
-                    sb.AppendLine("\t" + def.Name);
-                MessageBox.Show("Not all ElraLia parameters were successfully added. The following parameters failed:\n" + sb.ToString() +
-                    "It is possible that these ElraLia parameters have already been added to some of the objects. Please contact ElraLia support for further help.",
-                    "ElraLia Exporter", MessageBoxButtons.OK);
-            }
+                InstanceBinding instanceBinding = application.Create.NewInstanceBinding(categorySet);
+                BindingMap bindingMap = uiApp.ActiveUIDocument.Document.ParameterBindings;
+                List<Definition> failedDefs = new List<Definition>();
+                foreach (Definition def in defs)
+                {
+                    // Insert returns false if the definition is already bound, among other cases.
+                    // Failures are reported rather than thrown.
+                    if (!bindingMap.Insert(def, instanceBinding, 
+                                   BuiltInParameterGroup.PG_TEXT))
+                        failedDefs.Add(def);
+                }
 
-            // This restore does not run if an exception is thrown above.
-            application.SharedParametersFilename = origSharedParamFileName;
+                if (failedDefs.Count == 0)
+                {
+                    MessageBox.Show("All ElraLia parameters are accessible in the Text group of Instance Properties.", "ElraLia Exporter", MessageBoxButtons.OK);
+                }
+                else
+                {
+                    System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                    foreach (Definition def in failedDefs)
+                        sb.AppendLine("\t" + def.Name);
+                    MessageBox.Show("Not all ElraLia parameters were successfully added. The following parameters failed:\n" + sb.ToString() +
+                        "It is possible that these ElraLia parameters have already been added to some of the objects. Please contact ElraLia support for further help.",
+                        "ElraLia Exporter", MessageBoxButtons.OK);
+                }
+            }
+            finally
+            {
+                // The user's file is restored whether or not binding succeeded.
+                application.SharedParametersFilename = origSharedParamFileName;
+            }
         }
     }
 }

@@ -7,9 +7,11 @@ namespace ZenleNia
   class RevitParameterHelper
   {
     /// <summary>
-    /// The cache is static and keyed only by workset id, so it is shared across documents.
+    /// The cache is static and keyed by workset id; it holds the worksets of one document and is
+    /// emptied when a parameter of another document is read.
     /// </summary>
     private static Dictionary<int, string> worksetInfo = new Dictionary<int, string>();
+    private static Document worksetDocument;
 
     public static string GetParameterValueString(Parameter para, Element elem)
     {
@@ -22,6 +24,11 @@ namespace ZenleNia
           if (para.Definition.Name == "Workset")
           {
             int workset = val;
+            if (!elem.Document.Equals(worksetDocument))
+            {
+              worksetInfo.Clear();
+              worksetDocument = elem.Document;
+            }
             // On a cache miss, every workset in the document is loaded at once, so later lookups
             // skip the collector.
             if (!worksetInfo.ContainsKey(workset))

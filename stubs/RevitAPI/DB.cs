@@ -304,6 +304,7 @@ namespace Autodesk.Revit.DB
         public Settings Settings { get; } = new Settings();
         public View ActiveView { get; set; }
         public BindingMap ParameterBindings { get; } = new BindingMap();
+        public List<Workset> Worksets { get; } = new List<Workset>();
 
         public Element GetElement(ElementId id)
         {
@@ -366,17 +367,20 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Models built here have no worksets.
+    /// The worksets that a caller put in the document's Worksets.
     /// </summary>
     public class FilteredWorksetCollector : IEnumerable<Workset>
     {
+        private readonly Document document;
+
         public FilteredWorksetCollector(Document document)
         {
+            this.document = document;
         }
 
         public IEnumerator<Workset> GetEnumerator()
         {
-            return Enumerable.Empty<Workset>().GetEnumerator();
+            return document.Worksets.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -166,6 +166,15 @@ link RevitLinkInstance LinkPath=annex.rvt Origin=100,0,0 Rotation=90
                 Assert.Contains("Bar|Curve-1", Outline(version));
                 var properties = version.Where(r => r[0] == "property").Select(r => r[2] + ":" + r[3] + "=" + r[4]);
                 Assert.Equal(new[] { "Walls:Comments=South wall" }, properties);
+
+                // Two documents whose worksets share an id: each wall shows its own document's name.
+                foreach (var name in new[] { "Shell", "Interior" })
+                {
+                    var uiDoc = host.Open(run.Folder, name + ".rvt", "wt WallType Kind=Basic\nw Wall Category=OST_Walls TypeId=wt Param:Workset=7 Box=0,0,0,5,1,3\n");
+                    uiDoc.Document.Worksets.Add(new Workset { Id = new WorksetId { IntegerValue = 7 }, Name = name });
+                    host.Run(new ExportCommand());
+                    Assert.Contains(run.Version(name + ".rvt"), r => r[0] == "property" && r[3] == "Workset" && r[4] == name);
+                }
             }
         }
 
