@@ -66,8 +66,8 @@ namespace ZenleNia
             Matrix mat = ExportRevitToM6.ConvertTransform(t, out Vector3 scaling);
 
             // for wall preprocessing
-            var nodeIds = new List<Guid>();
-            var meshDataIds = new List<Guid>();
+            var sharedMeshDataIds = new List<Guid>();
+            var materialNodeIds = new List<Guid>();
             var materialMap = new Dictionary<string, Guid>();
             // Mesh data created during this call; only these are finalized and exported at the
             // end.
@@ -84,8 +84,7 @@ namespace ZenleNia
                 if (lastMaterialElementId != f.MaterialElementId)
                 {
                     lastMaterialElementId = f.MaterialElementId;
-                    var el = elem.Document.GetElement(lastMaterialElementId);
-                    lastmaterial = (el != null) ? el as Autodesk.Revit.DB.Material : null;
+                    lastmaterial = elem.Document.GetElement(lastMaterialElementId) as Autodesk.Revit.DB.Material;
                 }
                 material = lastmaterial;
 
@@ -146,8 +145,7 @@ namespace ZenleNia
 
 
                     materialMap[meshDataName] = nodeId;
-                    // Despite its name, meshDataIds holds node ids, one per material.
-                    meshDataIds.Add(nodeId);
+                    materialNodeIds.Add(nodeId);
                     if (material != null && !bIsPiping)
                     {
                         ExportRevitToM6.ExportNodeColor(elem, nodeId, material, meshDataName); // Apply color to our object
@@ -176,9 +174,7 @@ namespace ZenleNia
                         // instanced for the remaining times that this DWG is referenced
                         string concat = InstanceManager.InstanceSymbolElement.Id + InstanceManager.InstanceSymbolElement.UniqueId + meshDataName + InstanceManager.InstanceSubMeshIndex;
                         meshDataId = exporter.MakeGuidFromText(concat);
-                        // nodeIds holds the mesh data ids that should be registered as shared
-                        // instances.
-                        nodeIds.Add(meshDataId);
+                        sharedMeshDataIds.Add(meshDataId);
                     }
                     else
                     {
@@ -227,7 +223,7 @@ namespace ZenleNia
                     HashSet<Guid> processedIds = new HashSet<Guid>();
 
                     // fix the rotation for all 'faces' that are part of the Wall by applying the inverse rotation
-                    foreach (var nodeId in meshDataIds)
+                    foreach (var nodeId in materialNodeIds)
                     {
                         var objMeshGuid = exporter.GetObjectMesh(nodeId);
                         // This replaces the node transform, and mat is concatenated onto it
@@ -243,14 +239,14 @@ namespace ZenleNia
                         processedIds.Add(objMeshGuid);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
             #endregion
 
             // Postprocess mesh data, registering shared instances
-            foreach (var nodeId in meshDataIds)
+            foreach (var nodeId in materialNodeIds)
             {
                 Guid meshDataGuid = exporter.GetObjectMesh(nodeId);
                 // Each mesh data is exported and registered once, even when several nodes point to
@@ -258,25 +254,25 @@ namespace ZenleNia
                 if (processedMeshDataIds.Contains(meshDataGuid))
                 {
                     processedMeshDataIds.Remove(meshDataGuid);
-                    if (nodeIds.Contains(meshDataGuid))
+                    if (sharedMeshDataIds.Contains(meshDataGuid))
                         InstanceManager.AddShareInstance(meshDataGuid);
                     exporter.ExportMesh(meshDataGuid); // apply final transformations to mesh data
                 }
             }                
 
             // Generic postprocessing to group material nodes if necessary
-            if (meshDataIds.Count == 1)
+            if (materialNodeIds.Count == 1)
             {
-                exporter.PostConcatObjectTransform(meshDataIds[0], mat);
-                nodeIdList.Add(meshDataIds[0]);
+                exporter.PostConcatObjectTransform(materialNodeIds[0], mat);
+                nodeIdList.Add(materialNodeIds[0]);
             }
-            else if (meshDataIds.Count > 1)
+            else if (materialNodeIds.Count > 1)
             {
                 Guid nodeId = exporter.MakeGuidFromText(elem.UniqueId + subName + "group"); // ensure name is unique for solid
                 exporter.CreateObject(nodeId, subName);
                 exporter.SetObjectTransform(nodeId, mat);
 
-                foreach (var childId in meshDataIds)
+                foreach (var childId in materialNodeIds)
                     exporter.AddObjectToParent(childId, nodeId);
 
                 nodeIdList.Add(nodeId);
