@@ -16,17 +16,15 @@ namespace ZenleNia
             // A missing symbol geometry is logged and the instance is skipped.
             GeometryElement sgeo = instance.SymbolGeometry;
 
-            if (sgeo == (GeometryElement)null)
+            if (sgeo == null)
             {
                 ExportRevitToM6.exporter.LogWarning("Exporter_Instance.Go() instance.SymbolGeometry is null for " + elementName);
             }
             else
             {
-                var values = (IEnumerable<GeometryObject>)sgeo;
-
                 // Instances with no symbol or with empty symbol geometry produce nothing, and
                 // InstanceManager is never opened for them.
-                if (instance.Symbol == null || !values.GetEnumerator().MoveNext())
+                if (instance.Symbol == null || !sgeo.GetEnumerator().MoveNext())
                     return;
 
                 // Open and Close must pair up around exportElement so solids exported inside see
@@ -37,7 +35,7 @@ namespace ZenleNia
                 // compose down the hierarchy.
                 Transform T = t.Multiply(instance.Transform);
 
-                Guid childNodeId = ExportRevitToM6.exportElement(elem, values, T);
+                Guid childNodeId = ExportRevitToM6.exportElement(elem, sgeo, T);
                 if (Guid.Empty != childNodeId)
                     nodeIdList.Add(childNodeId);
 

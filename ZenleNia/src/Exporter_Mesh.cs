@@ -29,7 +29,7 @@ namespace ZenleNia
             }
 
             // finish w/ export of mesh node, mesh data has been exported already
-            Guid nodeId = ExportRevitToM6.exporter.MakeGuidFromText(elem.UniqueId + subName); ;
+            Guid nodeId = ExportRevitToM6.exporter.MakeGuidFromText(elem.UniqueId + subName);
             ExportRevitToM6.exporter.CreateObject(nodeId, subName);
             ExportRevitToM6.exporter.SetObjectWithMesh(nodeId, meshDataId);
             ExportRevitToM6.exporter.SetObjectTransform(nodeId, mat);

@@ -14,14 +14,10 @@ namespace ZenleNia
     /// </summary>
     public static LevelInfo GetLevelInfo(Element elem)
     {
-      LevelInfo levelInfo = new LevelInfo();
-
       // If the element has a level id, use that level's info
       if (ElementId.InvalidElementId != elem.LevelId)
       {
-        var levelId = elem.LevelId;
-        levelInfo = getLevelInfoFromLevelId(elem, levelId);
-        return levelInfo;
+        return getLevelInfoFromLevelId(elem, elem.LevelId);
       }
 
       // If we're still here, then the element has no level id.
@@ -33,9 +29,7 @@ namespace ZenleNia
         var param = elem.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM);
         if (null != param)
         {
-          var levelId = param.AsElementId();
-          levelInfo = getLevelInfoFromLevelId(elem, levelId);
-          return levelInfo;
+          return getLevelInfoFromLevelId(elem, param.AsElementId());
         }
       }
 
@@ -45,9 +39,7 @@ namespace ZenleNia
         var param = elem.get_Parameter(BuiltInParameter.STAIRS_RAILING_HOST_LEVEL);
         if (null != param)
         {
-          var levelId = param.AsElementId();
-          levelInfo = getLevelInfoFromLevelId(elem, levelId);
-          return levelInfo;
+          return getLevelInfoFromLevelId(elem, param.AsElementId());
         }
       }
 
@@ -58,13 +50,11 @@ namespace ZenleNia
         var param = elem.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM);
         if (null != param)
         {
-          var levelId = param.AsElementId();
-          levelInfo = getLevelInfoFromLevelId(elem, levelId);
-          return levelInfo;
+          return getLevelInfoFromLevelId(elem, param.AsElementId());
         }
       }
 
-      return levelInfo;
+      return new LevelInfo();
     }
 
     /// <summary>
@@ -142,7 +132,7 @@ namespace ZenleNia
         // Rebars, which don't have geometry information
         if (elem is Rebar)
         {
-          var r = (elem) as Rebar;
+          var r = elem as Rebar;
           // Fine detail asks for the multiplanar centerlines, the other flags are turned on, and
           // index 0 selects the first bar position.
           if (opt.DetailLevel == ViewDetailLevel.Fine)
@@ -154,7 +144,7 @@ namespace ZenleNia
         }
         else if (elem is RebarInSystem)
         {
-          var r = (elem) as RebarInSystem;
+          var r = elem as RebarInSystem;
           geomObjects = r.GetCenterlineCurves(opt.DetailLevel == ViewDetailLevel.Fine, false, false);
         }
 

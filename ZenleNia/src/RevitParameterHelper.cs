@@ -20,10 +20,9 @@ namespace ZenleNia
         case StorageType.String:
           return para.AsString();
         case StorageType.Integer:
-          int val = para.AsInteger();
           if (para.Definition.Name == "Workset")
           {
-            int workset = val;
+            int workset = para.AsInteger();
             if (!elem.Document.Equals(worksetDocument))
             {
               worksetInfo.Clear();
@@ -50,15 +49,11 @@ namespace ZenleNia
         case StorageType.Double:
           return para.AsValueString();
         case StorageType.ElementId:
-          ElementId ei = para.AsElementId();
-          int id2 = 0;
-          id2 = ei.IntegerValue;
+          ElementId valueId = para.AsElementId();
           // Ids of zero or below, including InvalidElementId, are reported as "NotApplicable"
           // instead of being resolved.
-          if (!(id2 > 0)) return "NotApplicable";
-          Element elem2 = null;
-          elem2 = elem.Document.GetElement(ei);
-          return elem2.Name;
+          if (!(valueId.IntegerValue > 0)) return "NotApplicable";
+          return elem.Document.GetElement(valueId).Name;
         case StorageType.None:
           return "Unknown Parameter StorageType";
         default:

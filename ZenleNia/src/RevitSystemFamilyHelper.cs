@@ -51,10 +51,9 @@ namespace ZenleNia
                 // "Curtain Wall".
                 if (category == "Walls")
                 {
-                    Element tempElem;
-                    tempElem = elem.Document.GetElement(elem.GetTypeId());
-                    if (tempElem is WallType)
-                        type = (tempElem as WallType).Kind.ToString() + " Wall";
+                    Element typeElem = elem.Document.GetElement(elem.GetTypeId());
+                    if (typeElem is WallType)
+                        type = (typeElem as WallType).Kind.ToString() + " Wall";
                 }
                 return category + " : " + type + " : " + elem.Name;
             }
@@ -71,12 +70,11 @@ namespace ZenleNia
 
             if (category == "Walls" || category == "Floors")
             {
-                Element tempElem = elem.Document.GetElement(elem.GetTypeId());
+                Element typeElem = elem.Document.GetElement(elem.GetTypeId());
 
                 // Get "Function" parameter for wall or floor types
-                Parameter fnParam = null;
                 // The function is read from the element's type, not from the instance.
-                fnParam = tempElem.get_Parameter(BuiltInParameter.FUNCTION_PARAM);
+                Parameter fnParam = typeElem.get_Parameter(BuiltInParameter.FUNCTION_PARAM);
 
                 if (fnParam != null && _wallFloorFunctionDic.TryGetValue(fnParam.AsInteger(), out functionTag))
                     return category + " - " + functionTag;
