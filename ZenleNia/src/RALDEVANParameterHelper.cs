@@ -41,8 +41,7 @@ namespace ZenleNia
 
             if (!File.Exists(sharedParamFile))
             {
-                FileStream fst = File.Create(sharedParamFile);
-                fst.Close();
+                File.Create(sharedParamFile).Close();
             }
 
             try

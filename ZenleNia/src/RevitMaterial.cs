@@ -47,7 +47,7 @@ namespace ZenleNia
       if (color.IsValid)
         return
           System.Drawing.Color.FromArgb(
-            alpha, (int)color.Red, (int)color.Green, (int)color.Blue);
+            alpha, color.Red, color.Green, color.Blue);
       else
         return System.Drawing.Color.Empty;
     }

@@ -48,7 +48,6 @@ namespace ZenleNia
             Element elem = currentDoc.GetElement(elementId);
             Category category = elem.Category;
 
-            string catName;
             // Elements without a category are logged and skipped. An invalid import instance also
             // shows a message box to the user.
             if (category == null)
@@ -62,7 +61,7 @@ namespace ZenleNia
                 ExportRevitToM6.exporter.LogError("skipping: " + elemDesp + " - has null Category");
                 return RenderNodeAction.Skip;
             }
-            catName = category.Id.IntegerValue.ToString();
+            string catName = category.Id.IntegerValue.ToString();
 
             // Volume-of-interest elements are walked into rather than collected.
             if (catName == "-2001352") // OST_VolumeOfInterest

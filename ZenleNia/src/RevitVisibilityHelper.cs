@@ -12,7 +12,6 @@ namespace ZenleNia
         /// </summary>
         internal static Dictionary<string, Dictionary<string, List<Element>>> GetLevelKeeperMap(Document doc, ref Dictionary<string, Dictionary<string, LevelInfo>> levelInfoMapMap)
         {
-            Dictionary<string, Dictionary<string, List<Element>>> levelKeeperMap = new Dictionary<string, Dictionary<string, List<Element>>>();
             RevitVisibilityContext context = new RevitVisibilityContext(doc);
             CustomExporter exporter = new CustomExporter(doc, context);
             // Only element callbacks are needed, so no geometry is sent to the context.
@@ -23,10 +22,9 @@ namespace ZenleNia
             if(view != null)
                 exporter.Export(view);
 
-            levelKeeperMap = context.LevelKeeperMap;
             levelInfoMapMap = context.LevelInfoMapMap;
 
-            return levelKeeperMap;
+            return context.LevelKeeperMap;
         }
     }
 
